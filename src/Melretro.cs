@@ -157,7 +157,7 @@ namespace Melretro.Release
         private static void Unpack(string zip,string destination,Func<string,string> map,CancellationToken token)
         {
             DirectoryAt(destination);
-            string full=Path.GetFullPath(destination).TrimEnd('\\')+'\\';
+            string full=Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
             using(var archive=ZipFile.OpenRead(zip))
             {
                 foreach(var entry in archive.Entries)
@@ -172,7 +172,7 @@ namespace Melretro.Release
                     if(relative.Split('/').Any(s=>string.IsNullOrEmpty(s)||s=="."||s==".."||s.IndexOfAny(Path.GetInvalidFileNameChars())>=0))
                         throw new InvalidDataException("مسار غير متوقع داخل حزمة التنزيل.");
                     string destinationFile=Path.GetFullPath(Path.Combine(destination,relative));
-                    // The trailing backslash on the prefix stops "C:\a" from matching a sibling
+                    // The trailing separator on the prefix stops "C:\a" from matching a sibling
                     // such as "C:\ab".
                     if(!destinationFile.StartsWith(full,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("مسار غير صالح داخل الحزمة.");
                     DirectoryAt(Path.GetDirectoryName(destinationFile));
@@ -222,7 +222,7 @@ namespace Melretro.Release
                 // Checked again after taking the lock, because another launcher may have finished
                 // the install while this one waited.
                 if(Ready())return;
-                if(!File.Exists(package) || Digest(package)!="371f23aa2d27d35361f87a9772946b900a3bf8ac878709355a76c1576200b0a4")
+                if(!File.Exists(package) || Digest(package)!=ReleasePins.PayloadSha256)
                     throw new IOException("ملف resources.zip ناقص أو تالف. فك ضغط حزمة آياتي كلها في نفس المجلد.");
                 string staging=Path.Combine(root,"setup-"+Guid.NewGuid().ToString("N"));
                 string stage=Path.Combine(staging,"runtime");
