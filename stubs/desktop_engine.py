@@ -73,7 +73,7 @@ def tool(path, *arguments, cwd=None):
 
 def duration(options, media):
     process = tool(options.ffprobe, "-v", "error", "-show_entries", "format=duration", "-of", "json", media)
-    out, err = process.communicate()
+    out, _ = process.communicate()
     try:
         return float(json.loads(out)["format"]["duration"])
     except (ValueError, KeyError, TypeError):

@@ -111,8 +111,10 @@ namespace Melretro.Tests {
             }
         }
 
-        /// <summary>Clicks a button; each modal window it opens is answered by the next step, in order.</summary>
-        internal void Click(string button, params Action<Form>[] steps) {
+        internal void Click(string button, params Action<Form>[] steps) { Answering(() => Get<Button>(button).PerformClick(), steps); }
+
+        /// <summary>Does what a user does; each modal window that opens is answered by the next step, in order.</summary>
+        internal void Answering(Action action, params Action<Form>[] steps) {
             Queue<Action<Form>> answers = new Queue<Action<Form>>(steps);
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
             Form answered = null;
@@ -123,7 +125,7 @@ namespace Melretro.Tests {
                 answers.Dequeue()(modal);
             };
             timer.Start();
-            try { Get<Button>(button).PerformClick(); Until(() => answers.Count == 0, 60); } finally { timer.Dispose(); }
+            try { action(); Until(() => answers.Count == 0, 60); } finally { timer.Dispose(); }
         }
 
         /// <summary>Types a name into a file dialog's name box and presses its accept button.</summary>
@@ -135,11 +137,11 @@ namespace Melretro.Tests {
             };
         }
 
-        /// <summary>Reads a message box and presses its button.</summary>
-        internal static Action<Form> Message(Action<string> read) {
+        /// <summary>Reads a message box and presses the button that gives the answer.</summary>
+        internal static Action<Form> Message(Action<string> read, DialogResult answer = DialogResult.OK) {
             return box => {
                 read((string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box));
-                All(box).OfType<Button>().First().PerformClick();
+                All(box).OfType<Button>().First(button => button.Text == answer.ToString()).PerformClick();
             };
         }
 

@@ -57,12 +57,21 @@ namespace Melretro.Tests {
         }
 
         [Fact]
-        public void AShortRecordingLeavesTheExportsLocked() {
+        public void AShortOrUnreadableRecordingLeavesTheExportsLocked() {
             using (StudioDriver studio = new StudioDriver()) {
                 Transcribe(studio, 2);
                 Assert.Equal(2, studio.Get<ListView>("view").Items.Count);
                 Assert.StartsWith("تأكدت 2 من 3 آية · التصدير متوقف", studio.Status);
                 Assert.False(studio.Get<Button>("render").Enabled || studio.Get<Button>("arabicSrt").Enabled);
+
+                string unreadable = Path.Combine(Setup.Folder(), "notes.wav");
+                File.WriteAllText(unreadable, "not a recording");
+                studio.Click("chooseAudio", StudioDriver.FileName(unreadable));
+                studio.Click("transcribe");
+                studio.Until(() => !studio.Busy);
+                Assert.Equal("تعذّر قراءة الملف: notes.wav", studio.Status);
+                Assert.Empty(studio.Get<ListView>("view").Items);
+                Assert.False(studio.Get<Button>("render").Enabled);
             }
         }
 
@@ -125,6 +134,10 @@ namespace Melretro.Tests {
                 studio.Get<ComboBox>("surah").SelectedIndex = 107;
                 studio.Click("transcribe");
                 studio.Until(() => Running(recording));
+                string question = null;
+                studio.Answering(studio.Window.Close, StudioDriver.Message(text => question = text, DialogResult.No));
+                Assert.Equal("فيه عملية شغالة. تلغيها وتقفل آياتي؟", question);
+                Assert.True(studio.Window.Visible && studio.Busy);
                 studio.Click("cancel");
                 studio.Until(() => !studio.Busy);
                 Assert.Equal("اتلغت العملية.", studio.Status);
@@ -145,6 +158,14 @@ namespace Melretro.Tests {
                 Assert.Contains("broken.json: ", message);
                 studio.Until(() => !studio.Busy);
                 Assert.Contains("English · Test Edition", studio.Get<ComboBox>("edition").Items.Cast<object>().Select(item => item.ToString()));
+                studio.Click("import", StudioDriver.FileName(added), StudioDriver.Message(text => message = text));
+                Assert.Equal("اتضافت 0 ترجمة.\nadded.json: الترجمة en-test موجودة بالفعل.", message.Replace(Environment.NewLine, "\n"));
+                studio.Until(() => !studio.Busy);
+
+                // A reinstall keeps the imported edition, which the package lacks.
+                File.Delete(Path.Combine(studio.Root, "runtime-" + Install.Version, "ready"));
+                new Install(studio.Root).Prepare(delegate { }, System.Threading.CancellationToken.None);
+                Assert.True(File.Exists(Path.Combine(studio.Root, "data", "translations", "en-test.json")));
             }
         }
     }
