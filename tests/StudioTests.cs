@@ -35,9 +35,10 @@ namespace Melretro.Tests {
             return (string)((object[])((Dictionary<string, object>)((object[])library["surahs"])[surah - 1])["ayahs"])[ayah - 1];
         }
 
-        private static void Transcribe(StudioDriver studio, int stretches, int surah = 108) {
+        /// <summary>Transcribes a recording of the given number of stretches as surah 108, which has 3 ayahs.</summary>
+        private static void Transcribe(StudioDriver studio, int stretches) {
             studio.Click("chooseAudio", StudioDriver.FileName(Setup.Recording(stretches)));
-            studio.Get<ComboBox>("surah").SelectedIndex = surah - 1;
+            studio.Get<ComboBox>("surah").SelectedIndex = 107;
             studio.Click("transcribe");
             studio.Until(() => !studio.Busy);
         }
