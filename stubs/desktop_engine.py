@@ -112,11 +112,12 @@ def transcribe(options, request):
 
 def caption_texts(options, edition, rows):
     if edition == "arabic":
-        return [surah_ayahs(options, row["surah"])[row["ayah"] - 1] for row in rows]
-    path = os.path.join(options.data, "translations", "%s.json" % edition)
-    if not isinstance(edition, str) or os.path.basename(path) != edition + ".json" or not os.path.isfile(path):
-        raise Failure("الترجمة %s مش موجودة." % edition)
-    ayahs = load(path)["ayahs"]
+        ayahs = all_ayahs(options)
+    else:
+        path = os.path.join(options.data, "translations", "%s.json" % edition)
+        if not isinstance(edition, str) or os.path.basename(path) != edition + ".json" or not os.path.isfile(path):
+            raise Failure("الترجمة %s مش موجودة." % edition)
+        ayahs = load(path)["ayahs"]
     return [ayahs[row["surah"] - 1][row["ayah"] - 1] for row in rows]
 
 
