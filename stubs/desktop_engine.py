@@ -121,27 +121,28 @@ def caption_texts(options, edition, rows):
     return [ayahs[row["surah"] - 1][row["ayah"] - 1] for row in rows]
 
 
+def stamp(seconds, digits, mark):
+    """hh:mm:ss and a fraction of the given digits after mark: 00:00:01,200 for SRT, 00:00:01.20 for ASS."""
+    parts = int(round(float(seconds) * 10 ** digits))
+    whole, fraction = divmod(parts, 10 ** digits)
+    return "%02d:%02d:%02d%s%0*d" % (whole // 3600, whole // 60 % 60, whole % 60, mark, digits, fraction)
+
+
 def srt(options, edition, rows):
-    def stamp(seconds):
-        millis = int(round(float(seconds) * 1000))
-        return "%02d:%02d:%02d,%03d" % (millis // 3600000, millis // 60000 % 60, millis // 1000 % 60, millis % 1000)
-    cues = ["%d\n%s --> %s\n%s\n" % (index + 1, stamp(row["start"]), stamp(row["end"]), text)
+    cues = ["%d\n%s --> %s\n%s\n" % (index + 1, stamp(row["start"], 3, ","), stamp(row["end"], 3, ","), text)
             for index, (row, text) in enumerate(zip(rows, caption_texts(options, edition, rows)))]
     return "\n".join(cues)
 
 
 def ass(options, edition, rows, width, height):
     """Captions for libass, sized in pixels of the video; its complex shaper joins the Arabic letters."""
-    def stamp(seconds):
-        centis = int(round(float(seconds) * 100))
-        return "%d:%02d:%02d.%02d" % (centis // 360000, centis // 6000 % 60, centis // 100 % 60, centis % 100)
     head = ("[Script Info]\nScriptType: v4.00+\nPlayResX: %d\nPlayResY: %d\nWrapStyle: 0\n\n[V4+ Styles]\n"
             "Format: Name, Fontname, Fontsize, PrimaryColour, OutlineColour, BorderStyle, Outline, Alignment, MarginL, MarginR, MarginV\n"
             "Style: Default,%s,%d,&H00FFFFFF,&H00000000,1,3,2,80,80,%d\n\n[Events]\n"
             "Format: Layer, Start, End, Style, Text\n"
             # Amiri Quran's line is tall for its marks above and below, so its letters need a larger size.
             % ((width, height) + (("Amiri Quran", min(width, height) // 5) if edition == "arabic" else ("DejaVu Sans", min(width, height) // 16)) + (height // 8,)))
-    return head + "".join("Dialogue: 0,%s,%s,Default,%s\n" % (stamp(row["start"]), stamp(row["end"]), re.sub(r"[{}\\]", "", text).replace("\n", "\\N"))
+    return head + "".join("Dialogue: 0,%s,%s,Default,%s\n" % (stamp(row["start"], 2, "."), stamp(row["end"], 2, "."), re.sub(r"[{}\\]", "", text).replace("\n", "\\N"))
                           for row, text in zip(rows, caption_texts(options, edition, rows)))
 
 
@@ -163,7 +164,7 @@ def render(options, request):
     width, height = (1920, 1080) if request.get("aspect") == "16:9" else (1080, 1920)
     audio, background = request["audioPath"], request.get("backgroundPath")
     length = duration(options, audio)
-    work = tempfile.mkdtemp(dir=options.scratch if os.path.isdir(options.scratch) else None)
+    work = tempfile.mkdtemp(dir=options.scratch)
     try:
         with open(os.path.join(work, "captions.ass"), "w", encoding="utf-8") as f:
             f.write(ass(options, request["edition"], request["rows"], width, height))
