@@ -33,8 +33,10 @@ namespace Melretro.Release {
             private static readonly Color PanelColor = Color.FromArgb(17, 34, 54);
             private static readonly Color Accent = Color.FromArgb(53, 219, 237);
             /// <summary>
-            /// Writes no BOM, so the child's JSON reader sees plain UTF-8. Decoding throws on
-            /// invalid bytes rather than substituting.
+            /// Writes no BOM, so the child's JSON reader sees plain UTF-8. Encoding throws on
+            /// invalid characters rather than substituting. The child's output is decoded with
+            /// Encoding.UTF8 instead, which substitutes, so a stray byte cannot throw on a reader
+            /// thread.
             /// </summary>
             private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);
             private readonly string worker;
@@ -75,6 +77,7 @@ namespace Melretro.Release {
             private bool complete;
             private bool libraryReady;
             private bool closing;
+            private bool reloading;
 
             internal StudioWindow(string payloadRoot, string dataRoot, string python, string ffmpeg, string ffprobe, bool check) {
                 worker = Path.Combine(payloadRoot, "engine", "desktop_engine.py");
@@ -131,8 +134,8 @@ namespace Melretro.Release {
                 aspect.Items.Add("16:9");
                 aspect.SelectedIndex = 0;
                 // Changing the surah discards the rows, since their timings belong to the previous
-                // chapter.
-                surah.SelectedIndexChanged += delegate { InvalidateRows(); RefreshControls(); };
+                // chapter. A reload, which restores the same surah, keeps them.
+                surah.SelectedIndexChanged += delegate { if (!reloading) InvalidateRows(); RefreshControls(); };
                 edition.SelectedIndexChanged += delegate { RefreshControls(); };
                 transcribe = AddButton(options, "تفريغ", BeginTranscription);
 
@@ -264,7 +267,7 @@ namespace Melretro.Release {
                     // list only needs all 114 entries.
                     libraryReady = ready && surahs.Length == 114;
                     if (surahs.Length != 114) { status.Text = "مكتبة المصحف مش كاملة. أعد فتح الإعداد للتحقق منها."; return; }
-                    surah.BeginUpdate(); edition.BeginUpdate();
+                    surah.BeginUpdate(); edition.BeginUpdate(); reloading = true;
                     try {
                         surah.Items.Clear(); edition.Items.Clear();
                         foreach (object value in surahs) { Dictionary<string, object> item = Mapping(value); surah.Items.Add(new Choice(Get(item, "id"), StringValue(item, "name"))); }
@@ -277,7 +280,7 @@ namespace Melretro.Release {
                         // -1.
                         if (oldSurah == null) surah.SelectedIndex = -1; else SelectChoice(surah, oldSurah.Id);
                         SelectChoice(edition, oldEdition == null ? "arabic" : oldEdition.Id);
-                    } finally { surah.EndUpdate(); edition.EndUpdate(); }
+                    } finally { reloading = false; surah.EndUpdate(); edition.EndUpdate(); }
                     status.Text = ready ? "جاهز · " + editions.Length + " إصدار ترجمة. اختار ملف الصوت والسورة." : "ملفات Turbo لسه مش جاهزة. شغّل الإعداد قبل التفريغ.";
                 });
             }
@@ -402,7 +405,7 @@ namespace Melretro.Release {
                     Arguments = Arguments("-I", "-B", "-c", "import os,runpy,sys; p=sys.argv.pop(1); sys.path.insert(0,os.path.dirname(p)); sys.argv[0]=p; runpy.run_path(p,run_name='__main__')",
                         worker, action, "--data", data, "--model", model, "--scratch", scratch, "--ffmpeg", ffmpeg, "--ffprobe", ffprobe),
                     UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                    StandardOutputEncoding = Utf8, StandardErrorEncoding = Utf8
+                    StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8
                 };
                 // These flags keep the Hugging Face libraries from reaching the network, so a
                 // model missing from the model folder fails instead of being fetched.

@@ -90,11 +90,18 @@ namespace Melretro.Tests {
         internal readonly Form Window;
         internal readonly string Root;
 
-        internal StudioDriver() {
+        /// <param name="warns">The engine's runtime first writes a warning in a Windows code page (cp1256) to stderr.</param>
+        internal StudioDriver(bool warns = false) {
             Install install = Setup.Installed(out Root);
+            string python = install.Python;
+            if (warns) {
+                python = Path.Combine(Root, "python-warns");
+                File.WriteAllText(python, "#!/bin/sh\nprintf 'warning: \\307\\344\\n' >&2\nexec mono '" + install.Python + "' \"$@\"\n");
+                Setup.Run("chmod", "+x \"" + python + "\"");
+            }
             Type type = typeof(Install).Assembly.GetType("Melretro.Release.Studio+StudioWindow");
             Window = (Form)Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.NonPublic, null,
-                new object[] { install.Payload, Root, install.Python, install.FFmpeg, install.FFprobe, false }, null);
+                new object[] { install.Payload, Root, python, install.FFmpeg, install.FFprobe, false }, null);
             Window.Show();
             Until(() => Get<bool>("libraryReady"));
         }

@@ -45,7 +45,7 @@ namespace Melretro.Tests {
 
         [Fact]
         public void TranscriptionMatchesEveryAyahAndUnlocksTheExports() {
-            using (StudioDriver studio = new StudioDriver()) {
+            using (StudioDriver studio = new StudioDriver(warns: true)) {
                 Transcribe(studio, 3);
                 ListView view = studio.Get<ListView>("view");
                 Assert.Equal(new[] { "1", "2", "3" }, view.Items.Cast<ListViewItem>().Select(item => item.SubItems[0].Text));
@@ -150,6 +150,7 @@ namespace Melretro.Tests {
         [Fact]
         public void ImportAddsANewEditionAndReportsABrokenFile() {
             using (StudioDriver studio = new StudioDriver()) {
+                Transcribe(studio, 3);
                 string folder = Setup.Folder(), added = Path.Combine(folder, "added.json"), broken = Path.Combine(folder, "broken.json"), message = null;
                 File.WriteAllText(added, File.ReadAllText(Path.Combine(studio.Root, "data", "translations", "en.json"))
                     .Replace("\"id\":\"en\"", "\"id\":\"en-test\"").Replace("Saheeh International", "Test Edition"));
@@ -159,6 +160,9 @@ namespace Melretro.Tests {
                 Assert.Contains("broken.json: ", message);
                 studio.Until(() => !studio.Busy);
                 Assert.Contains("English · Test Edition", studio.Get<ComboBox>("edition").Items.Cast<object>().Select(item => item.ToString()));
+                // The reload keeps the surah, and with it the verified rows and the exports.
+                Assert.Equal(3, studio.Get<ListView>("view").Items.Count);
+                Assert.True(studio.Get<Button>("render").Enabled);
                 studio.Click("import", StudioDriver.FileName(added), StudioDriver.Message(text => message = text));
                 Assert.Equal("اتضافت 0 ترجمة.\nadded.json: الترجمة en-test موجودة بالفعل.", message.Replace(Environment.NewLine, "\n"));
                 studio.Until(() => !studio.Busy);
