@@ -32,7 +32,7 @@ namespace Melretro.Release
         internal const string Version="1.0.0-beta.1";
         private static readonly Encoding Utf8=new UTF8Encoding(false);
         private readonly AssetLock pins;
-        private readonly string root,cache,setup,package,model;
+        private readonly string root,cache,runtime,package,model;
         internal readonly string Payload,Python,FFmpeg,FFprobe;
 
         internal Install(string location)
@@ -47,12 +47,12 @@ namespace Melretro.Release
             if(trimmed==Path.GetPathRoot(root).TrimEnd('\\'))throw new IOException("اختار مجلد فرعي بدل القرص كله.");
             // Folder names carry the version, so a different version installs beside this one.
             Payload=Path.Combine(root,"app-"+Version);
-            setup=Path.Combine(root,"runtime-"+Version);
+            runtime=Path.Combine(root,"runtime-"+Version);
             cache=Path.Combine(root,"downloads-"+Version);
             model=Path.Combine(root,"models","turbo");
-            Python=Path.Combine(setup,"python","python.exe");
-            FFmpeg=Path.Combine(setup,"ffmpeg","ffmpeg.exe");
-            FFprobe=Path.Combine(setup,"ffmpeg","ffprobe.exe");
+            Python=Path.Combine(runtime,"python","python.exe");
+            FFmpeg=Path.Combine(runtime,"ffmpeg","ffmpeg.exe");
+            FFprobe=Path.Combine(runtime,"ffmpeg","ffprobe.exe");
             package=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"resources.zip");
             using(var lockReader=new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("melretro.assets"),Utf8))
                 pins=new JavaScriptSerializer{MaxJsonLength=1000000}.Deserialize<AssetLock>(lockReader.ReadToEnd());
@@ -60,7 +60,7 @@ namespace Melretro.Release
 
         internal bool Ready()
         {
-            return File.Exists(Path.Combine(setup,"ready")) && File.Exists(Python) && File.Exists(FFmpeg) && File.Exists(FFprobe)
+            return File.Exists(Path.Combine(runtime,"ready")) && File.Exists(Python) && File.Exists(FFmpeg) && File.Exists(FFprobe)
                 && File.Exists(Path.Combine(Payload,"engine","desktop_engine.py")) && File.Exists(Path.Combine(root,"data","arabic.json"))
                 && File.Exists(Path.Combine(root,"data","Hafs_20.ttf")) && File.Exists(Path.Combine(model,"model-source.json"))
                 && pins.models.All(a=>File.Exists(Path.Combine(model,a.name))&&new FileInfo(Path.Combine(model,a.name)).Length==a.size);
@@ -217,7 +217,7 @@ namespace Melretro.Release
             DirectoryAt(root);
             // The lock file is opened with no sharing and held for the whole preparation, so a
             // second launcher on the same folder fails to open it.
-            using(new FileStream(Path.Combine(root,"install.lock"),System.IO.FileMode.OpenOrCreate,System.IO.FileAccess.ReadWrite,FileShare.None))
+            using(new FileStream(Path.Combine(root,"install.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))
             {
                 // Checked again after taking the lock, because another launcher may have finished
                 // the install while this one waited.
@@ -238,9 +238,9 @@ namespace Melretro.Release
                 string pythonZip=Path.Combine(staging,"setup","python.zip");
                 if(!Matches(pythonZip,pins.python))throw new InvalidDataException("بيئة التشغيل المرفقة غير سليمة.");
                 Unpack(pythonZip,python,name=>name,token);
-                string linkedPython=Path.Combine(python,"python.exe");
+                string stagedPython=Path.Combine(python,"python.exe");
                 string downloader=Path.Combine(staging,"setup","download_assets.py");
-                Unpack(Fetch(pins.ffmpeg,cache,"محرّك الفيديو",report,token,linkedPython,downloader),ffmpeg,name=>{
+                Unpack(Fetch(pins.ffmpeg,cache,"محرّك الفيديو",report,token,stagedPython,downloader),ffmpeg,name=>{
                     string file=name.Split('/').Last();
                     // Only ffmpeg.exe and ffprobe.exe under a bin folder are extracted, flattened
                     // into the ffmpeg folder.
@@ -250,13 +250,13 @@ namespace Melretro.Release
                 for(int wheelIndex=0;wheelIndex<pins.wheels.Length;wheelIndex++)
                 {
                     Asset wheel=pins.wheels[wheelIndex];
-                    string packagePath=Fetch(wheel,cache,"مكونات التفريغ "+(wheelIndex+1)+" / "+pins.wheels.Length,report,token,linkedPython,downloader);
+                    string packagePath=Fetch(wheel,cache,"مكونات التفريغ "+(wheelIndex+1)+" / "+pins.wheels.Length,report,token,stagedPython,downloader);
                     Unpack(packagePath,purelib,WheelPath,token);
                 }
                 // This file limits the runtime's import path to these entries, so site-packages
                 // must be listed before the self-test imports the wheels.
                 File.WriteAllText(Path.Combine(python,"python313._pth"),"python313.zip\r\n.\r\nsite-packages\r\n",Utf8);
-                foreach(var item in pins.models) Fetch(item,model,item.name=="model.bin"?"محرك Turbo":"إعدادات Turbo",report,token,linkedPython,downloader);
+                foreach(var item in pins.models) Fetch(item,model,item.name=="model.bin"?"محرك Turbo":"إعدادات Turbo",report,token,stagedPython,downloader);
                 string source=Path.Combine(model,"model-source.json");
                 // The repository is the first model URL without its file name, with "/resolve/"
                 // turned into "/tree/"; for example, "x/resolve/main/model.bin" gives
@@ -267,15 +267,15 @@ namespace Melretro.Release
                 string sourceText=new JavaScriptSerializer().Serialize(new{repo=repo,items=sourceItems});
                 if(!File.Exists(source) || File.ReadAllText(source,Utf8)!=sourceText)
                 {
-                    string relativeSource=Path.Combine(model,".source-"+Guid.NewGuid().ToString("N"));
-                    File.WriteAllText(relativeSource,sourceText,Utf8);
+                    string temporarySource=Path.Combine(model,".source-"+Guid.NewGuid().ToString("N"));
+                    File.WriteAllText(temporarySource,sourceText,Utf8);
                     // The new text goes to a temporary file first and is swapped in whole, keeping
                     // the previous copy under a unique name.
-                    if(File.Exists(source))File.Replace(relativeSource,source,source+".previous-"+Guid.NewGuid().ToString("N"));
-                    else File.Move(relativeSource,source);
+                    if(File.Exists(source))File.Replace(temporarySource,source,source+".previous-"+Guid.NewGuid().ToString("N"));
+                    else File.Move(temporarySource,source);
                 }
                 report("جاري تشغيل اختبار أولي…",-1);
-                TestRuntime(Path.Combine(python,"python.exe"),token);
+                TestRuntime(stagedPython,token);
                 token.ThrowIfCancellationRequested();
                 string data=Path.Combine(root,"data");
                 if(Directory.Exists(data))
@@ -297,7 +297,7 @@ namespace Melretro.Release
                 // published last, so Ready() stays false until app, data and runtime are all in
                 // place.
                 File.WriteAllText(Path.Combine(stage,"ready"),Version,Utf8);
-                PublishFolder(stage,setup);
+                PublishFolder(stage,runtime);
                 if(!Ready())throw new IOException("التجهيز لم يكتمل.");
             }
         }
@@ -336,7 +336,7 @@ namespace Melretro.Release
                 if(args.Length==2 && (args[0]=="--prepare" || args[0]=="--check"))
                 {
                     var a=new Install(args[1]);
-                    if(args[0]=="--prepare")a.Prepare((s,n)=>{},System.Threading.CancellationToken.None);
+                    if(args[0]=="--prepare")a.Prepare((s,n)=>{},CancellationToken.None);
                     return a.Check();
                 }
                 string beside=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Melretro-Location.txt");
@@ -380,11 +380,10 @@ namespace Melretro.Release
             }
             catch(Exception e)
             {
-                string message=e.Message;
                 // In command-line mode, errors are written to the target folder instead of being
                 // shown in a dialog.
                 if(args.Length==2){try{File.WriteAllText(Path.Combine(args[1],"setup-error.txt"),e.ToString(),Encoding.UTF8);}catch(IOException){}catch(UnauthorizedAccessException){}}
-                else MessageBox.Show(message,"آياتي — تعذّر التشغيل",MessageBoxButtons.OK,MessageBoxIcon.Error);
+                else MessageBox.Show(e.Message,"آياتي — تعذّر التشغيل",MessageBoxButtons.OK,MessageBoxIcon.Error);
                 return 1;
             }
         }
