@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace Melretro.Release
 {
     internal static class ReleasePins

@@ -1,11 +1,7 @@
 using System;
 using System.Drawing;
-using System.IO.Compression;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace Melretro.Release {
@@ -14,7 +10,7 @@ namespace Melretro.Release {
         readonly Label status = new Label();
         readonly ProgressBar progress = new ProgressBar();
         bool finished;
-        internal SetupWindow(Install app) {
+        internal SetupWindow(Install install) {
             Text = "آياتي — تجهيز نسخة ويندوز"; Width = 640; Height = 208; StartPosition = FormStartPosition.CenterScreen; RightToLeft = RightToLeft.Yes;
             RightToLeftLayout = true; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false;
             TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 3, ColumnCount = 1, Padding = new Padding(16) };
@@ -29,7 +25,7 @@ namespace Melretro.Release {
             Shown += async delegate {
                 // Prepare runs on a pool thread. finished must be set before Close, or FormClosing
                 // would cancel this close too.
-                try { await Task.Run(delegate { app.Prepare(new Action<string, int>(UpdateStatus), stop.Token); }); finished = true; DialogResult = DialogResult.OK; Close(); }
+                try { await Task.Run(delegate { install.Prepare(UpdateStatus, stop.Token); }); finished = true; DialogResult = DialogResult.OK; Close(); }
                 catch (OperationCanceledException) { finished = true; DialogResult = DialogResult.Cancel; Close(); }
                 catch (Exception exception) { finished = true; DialogResult = DialogResult.Cancel; MessageBox.Show(this, exception.Message, "آياتي — تعذّر التجهيز", MessageBoxButtons.OK, MessageBoxIcon.Error); Close(); }
             };
